@@ -1,0 +1,28 @@
+using System;
+using System.Net.NetworkInformation;
+using System.Diagnostics;
+using JsonFx;
+using JsonFx.Json;
+using JsonFx.Serialization;
+using JsonFx.Serialization.Resolvers;
+
+namespace brabelia.lib.Client
+{
+    public class HeartbeatLogger
+    {
+        public void Log()
+        {
+            try
+            {
+                // A new client is built for each heartbeat, and any failure, including a missing
+                // token, is only written to debug output.
+                X3ApiClient _client = new X3ApiClient();
+                _client.SendHeartbeat(SettingsData.Instance.AuthToken);
+            }
+            catch (Exception ex)
+            {
+                Debug.WriteLine("Post error:" + ex);
+            }
+        }
+    }
+}
