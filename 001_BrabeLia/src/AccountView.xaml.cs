@@ -209,7 +209,9 @@ namespace BrabeLia
 
         private void complete_Click(object sender, RoutedEventArgs e)
         {
-
+            ApiController apic = new ApiController();
+            Process.Start(apic.GetGettingStartedUrlString());
+            e.Handled = true;
         }
 
  

@@ -32,6 +32,9 @@ namespace BrabeLia
         public MainWindow()
         {
             InitializeComponent();
+            // The tray icon is made only for a loaded window, and a signed-in user's window is
+            // never shown.
+            MyNotifyIcon.ForceCreate(false);
             // LoggedIn comes from the LoginView hosted in contentControl1 and bubbles up to this
             // window, so no reference to the view is needed.
             AddHandler(LoginView.LoggedInEvent, new RoutedEventHandler(ProcessLoggedInEvent));
@@ -121,6 +124,26 @@ namespace BrabeLia
             // aggressive focus strategy
             Topmost = true;
             Topmost = false;
+
+            e.Handled = true;
+        }
+
+        /// <summary>
+        /// The toolbar's buttons carry their ToolbarButton in Tag. Logout clears the stored token
+        /// and raises LoggedOut, whose handler shows the login view.
+        /// </summary>
+        private void ToolbarButton_Click(object sender, RoutedEventArgs e)
+        {
+            var button = (ToolbarButton)Enum.Parse(typeof(ToolbarButton), (string)((FrameworkElement)sender).Tag);
+            if (button == ToolbarButton.Logout)
+            {
+                SettingsData.Instance.AuthToken = null;
+                RaiseLoggedOutEvent();
+            }
+            else
+            {
+                SelectToolbarButton(button);
+            }
 
             e.Handled = true;
         }
@@ -236,7 +259,7 @@ namespace BrabeLia
             switch (button)
             {
                 case ToolbarButton.Account:
-                    contentControl1.Content = new LoggedInView();
+                    contentControl1.Content = new AccountView();
                     break;
                 case ToolbarButton.Support:
                     contentControl1.Content = new SupportView();

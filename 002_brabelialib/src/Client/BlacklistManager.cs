@@ -34,16 +34,22 @@ namespace brabelia.lib.Client
         }
 
 
-        /// <summary>
-        /// fromsync is passed on as ClearBlackUserDomains' frombutton flag. Nothing reports the
-        /// final result to the caller.
-        /// </summary>
         public void Synchronize(bool fromsync)
+        {
+            SynchronizeUserList(fromsync, 1);
+        }
+
+        /// <summary>
+        /// Replaces the user's rows of one list, blackListed 1 for the blacklist and 0 for the
+        /// whitelist, which WhitelistManager syncs through here. fromsync is passed on as
+        /// ClearBlackUserDomains' frombutton flag. Nothing reports the final result to the caller.
+        /// </summary>
+        internal void SynchronizeUserList(bool fromsync, int blackListed)
         {
             
             HashSet<String> blacklistUserDomains = new HashSet<string>();
 
-            bool bSuccessValue = GetUserDefinedBlacklistsEx(blacklistUserDomains);
+            bool bSuccessValue = GetUserDefinedBlacklistsEx(blacklistUserDomains, blackListed);
             if (bSuccessValue)
             {
                 // An empty download leaves the stored entries untouched, so an empty list never
@@ -52,10 +58,10 @@ namespace brabelia.lib.Client
                 {
                     // Clearing must run before loading. INSERT OR IGNORE skips rows that already
                     // exist, so any row left behind would keep its old expiration date.
-                    bSuccessValue = ClearBlackUserDomains(fromsync);
+                    bSuccessValue = ClearBlackUserDomains(fromsync, blackListed);
                     if (bSuccessValue)
                     {
-                        bSuccessValue = LoadBlackUserDomains(blacklistUserDomains);
+                        bSuccessValue = LoadBlackUserDomains(blacklistUserDomains, blackListed);
                     }
                 }
             }
@@ -113,12 +119,12 @@ namespace brabelia.lib.Client
 
         
 
-        private bool GetUserDefinedBlacklistsEx(HashSet<string> blacklistUserDomains)
+        private bool GetUserDefinedBlacklistsEx(HashSet<string> blacklistUserDomains, int blackListed)
         {
             bool bSuccessValue = false;
 
             X3ApiClient client = new X3ApiClient();
-            var response = client.GetUserBlacklists();
+            var response = blackListed == 1 ? client.GetUserBlacklists() : client.GetUserWhitelists();
             // A null response returns false, and Synchronize then leaves the table as it is.
             if (response == null) return false;            
             dynamic jsonData = client.ReadJson(response);
@@ -149,7 +155,7 @@ namespace brabelia.lib.Client
             return bSuccessValue;
         }
 
-        private bool ClearBlackUserDomains(bool frombutton)
+        private bool ClearBlackUserDomains(bool frombutton, int blackListed)
         {
             bool bSuccessValue = true;
             SQLiteCommand command = null;
@@ -168,18 +174,19 @@ namespace brabelia.lib.Client
 
                     try
                     {
-                        // When true, every blacklisted row is removed whatever its source. When
-                        // false, only blacklisted rows with source 1, the ones this class inserts,
-                        // are removed.
+                        // When true, every row of the list is removed whatever its source. When
+                        // false, only its rows with source 1, the ones this class inserts, are
+                        // removed.
+                        sqlCommand.Parameters.AddWithValue("@blackListed", blackListed);
                         if(frombutton)
                         { 
-                            var sqlString = "DELETE FROM " + tableName + " WHERE black_listed=1 ";
+                            var sqlString = "DELETE FROM " + tableName + " WHERE black_listed=@blackListed ";
                             sqlCommand.CommandText = sqlString;
                             sqlCommand.ExecuteNonQuery();
                         }
                         else
                         {
-                            var sqlString = "DELETE FROM " + tableName + " WHERE black_listed=1 and source=1";
+                            var sqlString = "DELETE FROM " + tableName + " WHERE black_listed=@blackListed and source=1";
                             sqlCommand.CommandText = sqlString;
                             sqlCommand.ExecuteNonQuery();
                         }
@@ -214,7 +221,7 @@ namespace brabelia.lib.Client
 
         }
 
-        private bool LoadBlackUserDomains(HashSet<string> domains)
+        private bool LoadBlackUserDomains(HashSet<string> domains, int blackListed)
         {
             bool bSuccessValue = true;
             SQLiteCommand command = null;
@@ -236,7 +243,7 @@ namespace brabelia.lib.Client
                             // A failed insert is logged and marks the result false. The remaining
                             // domains are still inserted in the same transaction, which is then
                             // committed.
-                            sqlCommand.CommandText = BuildDomainInsertStatementEx(sqlCommand, domain, 1);
+                            sqlCommand.CommandText = BuildDomainInsertStatementEx(sqlCommand, domain, blackListed);
                             sqlCommand.ExecuteNonQuery();
                         }
                         catch (SQLiteException e)

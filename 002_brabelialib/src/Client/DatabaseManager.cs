@@ -3,15 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Text;
 using System.Windows.Forms;
-using LORLATIX.Common;
-using LORLATIX.Utilities;
 using EasyHttp.Http;
 using HtmlAgilityPack;
-using IPTools;
-using JsonFx.Json;
-using brabelia.lib.SuperSocket.ClientEngine;
-using brabelia.lib.WebSocket4Net;
-using HttpMethod = EasyHttp.Http.HttpMethod;
 using System.Data.SQLite;
 using brabelia.lib;
 using brabelia.lib.Client;
@@ -57,7 +50,11 @@ namespace brabelia.lib.Client
             NO_CHANGES = 0,
             DOMAIN_CHANGES = 1,
             BADWORD_CHANGES = 2,
-            SUFFIX_CHANGES = 4
+            SUFFIX_CHANGES = 4,
+            // The content checker reads the bad words.
+            CONTENTCHECKER_DATABASE_CHANGE = BADWORD_CHANGES,
+            // No change set carries browsers, so Synchronize never sets this bit.
+            BROWSERS_CHANGED = 8
         }
 
         /// <summary>

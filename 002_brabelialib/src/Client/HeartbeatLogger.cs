@@ -1,10 +1,6 @@
 using System;
 using System.Net.NetworkInformation;
 using System.Diagnostics;
-using JsonFx;
-using JsonFx.Json;
-using JsonFx.Serialization;
-using JsonFx.Serialization.Resolvers;
 
 namespace brabelia.lib.Client
 {

@@ -390,10 +390,10 @@ namespace brabelia.lib.Web
             // get suffix
             string suffix = subStrings[subStrings.Length - 1];
             // Walks from the shortest candidate to the full name: for "a.b.example.com", i=2 gives
-            // "example.com", i=1 "b.example.com", i=0 the whole domain. Every pass overwrites
-            // result, so only the longest candidate's lookup decides the outcome, and an earlier
-            // match is lost when a longer one misses.
-            for ( int i = subStrings.Length - 2; i > -1; i-- )
+            // "example.com", i=1 "b.example.com", i=0 the whole domain. The walk stops at the
+            // first candidate that is listed, so a listed parent domain decides for its
+            // subdomains.
+            for ( int i = subStrings.Length - 2; i > -1 && result == MonitorService.CheckResult.NotWhiteOrBlack; i-- )
             {
               // Each pass restarts at the last dot and steps left once per inner iteration; after
               // the loop the dot before the candidate has been found, or -1 when the candidate is

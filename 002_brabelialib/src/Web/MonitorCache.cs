@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using brabelia.lib.Web;
-using brabelia.lib.Web.Monitor;
 
 
 namespace brabelia.lib.Web

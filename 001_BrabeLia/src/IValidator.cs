@@ -1,0 +1,12 @@
+namespace BrabeLia
+{
+    /// <summary>
+    /// A rule for one value.
+    /// </summary>
+    public interface IValidator
+    {
+        string Value { get; }
+
+        bool IsValid();
+    }
+}
