@@ -25,8 +25,8 @@ namespace BrabeLia.Tests
             {
                 File.Copy(Path.Combine(TestEnvironment.Folder, file), Path.Combine(_folder, file));
             }
-            File.WriteAllText(Path.Combine(_folder, "BrabeLiaUninstallExe.exe.config"), File.ReadAllText(Path.Combine(TestEnvironment.Folder, "BrabeLiaUninstallExe.exe.config"))
-                .Replace("https://www.vendor.example", brabelia.lib.SettingsData.Instance.ApiURL));
+            File.WriteAllText(Path.Combine(_folder, "BrabeLiaUninstallExe.exe.config"), "<configuration><appSettings><add key=\"ApiURL\" value=\""
+                + brabelia.lib.SettingsData.Instance.ApiURL + "\" /></appSettings></configuration>");
         }
 
         public void Dispose()

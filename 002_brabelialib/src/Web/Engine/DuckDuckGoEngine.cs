@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 
 namespace brabelia.lib.Web.Engine
 {
@@ -13,8 +14,9 @@ namespace brabelia.lib.Web.Engine
 
         public string ForceSafeSearch()
         {
-            // Appends kp=1 without checking for an existing kp, so a URL that already has one ends
-            // up with both.
+            // An existing kp=1 is left as it is, so the monitor does not redirect a safe URL again.
+            if (Regex.IsMatch(_url, "[?&]kp=1(&|$)", RegexOptions.IgnoreCase))
+                return _url;
             return String.Format("{0}&kp=1", _url);
         }
     }
