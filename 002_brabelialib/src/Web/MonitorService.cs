@@ -283,8 +283,9 @@ namespace brabelia.lib.Web
         /// </summary>
         private int ContentScore(byte[] answer)
         {
-            int bodyStart = Latin1.GetString(answer).IndexOf("\r\n\r\n", StringComparison.Ordinal) + 4;
-            if (bodyStart < 4 || !Regex.IsMatch(Latin1.GetString(answer, 0, bodyStart), @"^Content-Type:\s*text/html", RegexOptions.Multiline | RegexOptions.IgnoreCase))
+            string text = Latin1.GetString(answer);
+            int bodyStart = text.IndexOf("\r\n\r\n", StringComparison.Ordinal) + 4;
+            if (bodyStart < 4 || !Regex.IsMatch(text.Substring(0, bodyStart), @"^Content-Type:\s*text/html", RegexOptions.Multiline | RegexOptions.IgnoreCase))
                 return 0;
             var document = new HtmlDocument();
             document.LoadHtml(Encoding.UTF8.GetString(answer, bodyStart, answer.Length - bodyStart));
