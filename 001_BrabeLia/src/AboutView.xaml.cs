@@ -45,7 +45,7 @@ namespace BrabeLia
 
         private void ButtonMoreAbout_Click(object sender, RoutedEventArgs e)
         {
-            System.Diagnostics.Process.Start("https://vendor.example/why-brabelia?auth_token=" + SettingsData.Instance.AuthToken);
+            System.Diagnostics.Process.Start("https://vendor.example/why-brabelia");
             e.Handled = true;
         }
     }

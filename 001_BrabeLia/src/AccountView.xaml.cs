@@ -161,15 +161,10 @@ namespace BrabeLia
                 var client = new X3ApiClient();
 
                 HttpResponse response = client.UpdateBlocking(SettingsData.Instance.AuthToken, SettingsData.Instance.BlockingEnabled);
-                // A null response returns early with the local setting already changed and no
-                // message shown.
-                if (null == response)  // the client class may or may not return a response
-                {
-                    return;
-                }
 
-                // access the response status code to determine if the request was successful
-                if (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.Created)
+                // access the response status code to determine if the request was successful; the
+                // client class returns null when no answer came, which fails like a refusal
+                if (null != response && (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.Created))
                 {
                     dynamic res = client.ReadJson(response);
                     if (SettingsData.Instance.BlockingEnabled == false)
@@ -183,8 +178,8 @@ namespace BrabeLia
                 }
                 else
                 {
-                    // Any status other than OK or Created flips the setting back to its previous
-                    // value and updates the box to match.
+                    // No answer, or any status other than OK or Created, flips the setting back to
+                    // its previous value and updates the box to match.
                     if (SettingsData.Instance.BlockingEnabled == false)
                     {
                         SettingsData.Instance.BlockingEnabled = true;
@@ -200,8 +195,11 @@ namespace BrabeLia
             }
             catch (Exception ex)
             {
-                // An exception is only logged, and the local setting keeps the new value.
+                // An exception is logged and, like a refusal, flips the setting back.
                 Diagnostic.Debug(string.Format("[X3ApiClient] Error Posting request: {0}", ex.Message));
+                SettingsData.Instance.BlockingEnabled = !SettingsData.Instance.BlockingEnabled;
+                EnableBlocking.IsChecked = SettingsData.Instance.BlockingEnabled;
+                MessageBox.Show("Request Failed-Please try again later");
 
             }           
       

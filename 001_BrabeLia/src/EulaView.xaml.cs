@@ -45,6 +45,7 @@ namespace BrabeLia
             // needs.
             rtb.Rtf = rtf;
             var eula = rtb.Text;
+            rtb.Dispose();
             return eula;
         }
     }

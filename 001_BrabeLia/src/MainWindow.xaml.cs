@@ -54,6 +54,11 @@ namespace BrabeLia
         //How often to send a heartbeat to the server
         public static int heartbeatTimeIntervalMin = (3);
 
+        // The running sync, heartbeat and settings timers, stopped each time the view is set up.
+        private DispatcherTimer _dataSyncTimer;
+        private DispatcherTimer _heartbeatTimer;
+        private DispatcherTimer _updateSettingsTimer;
+
         public event RoutedEventHandler LoggedOut
         {
             add { AddHandler(LoggedOutEvent, value); }
@@ -201,8 +206,10 @@ namespace BrabeLia
 
         private void InitializeView()
         {
-            // Not validated: the login view is shown and no timers start. Validated: the account
-            // view is shown and each timer runs once now and then repeats.
+            // Running timers are stopped first, so a reopen or a logout leaves none behind. Not
+            // validated: the login view is shown and no timers start. Validated: the account view
+            // is shown and each timer runs once now and then repeats.
+            StopTimers();
             if (!SettingsData.Instance.IsValidated)
             {
                 SelectToolbarButton(ToolbarButton.Logout);
@@ -228,14 +235,22 @@ namespace BrabeLia
             // initialised to 3.
             dispatcherTimer.Interval = new TimeSpan(0, 0, syncTimeIntervalMin, 0);
             dispatcherTimer.Start();
+            _updateSettingsTimer = dispatcherTimer;
+        }
+
+        private void StopTimers()
+        {
+            foreach (DispatcherTimer timer in new[] { _dataSyncTimer, _heartbeatTimer, _updateSettingsTimer })
+            {
+                if (timer != null)
+                    timer.Stop();
+            }
         }
 
         private void ProcessLoggedInEvent(object sender, RoutedEventArgs e)
         {
+            // The view setup starts the sync, heartbeat and settings timers.
             InitializeView();
-            SynchronizeDataFromWeb();
-            StartHeartbeatTimer();
-            this.StartUpdateSettingsTimer();
 
             // Marking handled stops LoggedIn bubbling past this window.
             e.Handled = true;
@@ -281,6 +296,7 @@ namespace BrabeLia
             // Same layout: the period is heartbeatTimeIntervalMin minutes.
             dataSyncTimer.Interval = new TimeSpan(0, 0, heartbeatTimeIntervalMin, 0);
             dataSyncTimer.Start();
+            _heartbeatTimer = dataSyncTimer;
         }
 
         /// <summary>
@@ -294,6 +310,7 @@ namespace BrabeLia
             dataSyncTimer.Tick += DataSyncTimer_Tick;
             dataSyncTimer.Interval = new TimeSpan(0, 0, syncTimeIntervalMin, 0);
             dataSyncTimer.Start();
+            _dataSyncTimer = dataSyncTimer;
         }
 
         private void UpdateButtonStatePerLoginStatus()

@@ -89,7 +89,7 @@ namespace BrabeLia
                 if (v.Value != null && v.Value.Trim().Length > 0)
                     count++;
 
-                if (_required && (v.Value == null || v.Value.Trim().Length == 0))
+                if (v.Value == null || v.Value.Trim().Length == 0)
                     continue;
 
                 if (!v.IsValid())

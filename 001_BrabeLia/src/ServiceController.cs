@@ -155,20 +155,19 @@ namespace BrabeLia
                 _serivceUp = false;
                 return;
             }
-            // _serivceUp is set to true even when Start throws, so the timer will not retry a
-            // failed start.
+            // _serivceUp is set only once Start succeeds, so the timer retries a failed start.
             if (_service != null && _serivceUp == false)
             {
                 try
                 {
                     Diagnostic.Debug("[ServiceController] starting monitor");
                     _service.Start();
+                    _serivceUp = true;
                 }
                 catch (System.Exception e)
                 {
                     Diagnostic.Debug(String.Format("[Error starting service] {0}", e.Message));
                 }
-                _serivceUp = true;                
             }           
         }
 

@@ -109,6 +109,25 @@ namespace BrabeLia.Tests
             Assert.Equal(new[] { url }, flagged);
         }
 
+        [Fact]
+        public void ServiceControllerStartsTheMonitorOnceItsPortIsFree()
+        {
+            SettingsData.Instance.ProxyPort = TestEnvironment.FreePort();
+            var taken = new TcpListener(IPAddress.Loopback, SettingsData.Instance.ProxyPort);
+            taken.Start();
+            ServiceController.StartMonitor();
+            taken.Stop();
+            ServiceController.StartMonitor();
+            try
+            {
+                new TcpClient("127.0.0.1", SettingsData.Instance.ProxyPort).Close();
+            }
+            finally
+            {
+                ServiceController.StopMonitor();
+            }
+        }
+
         /// <summary>
         /// The replacement server, signed in, and the monitor on a free port.
         /// </summary>

@@ -55,6 +55,9 @@ namespace BrabeLia.Tests
             Assert.True(new MultiFieldValidator("Emails", mixed, FieldValidator.ValidationTypes.Email, true).IsValid());
             mixed.Add("not-an-email");
             Assert.False(new MultiFieldValidator("Emails", mixed, FieldValidator.ValidationTypes.Email, true).IsValid());
+
+            var optional = new List<string> { "pat@example.com", null, " " };
+            Assert.True(new MultiFieldValidator("Emails", optional, FieldValidator.ValidationTypes.Email, false).IsValid());
         }
     }
 }
