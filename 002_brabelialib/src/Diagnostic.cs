@@ -41,8 +41,15 @@ namespace brabelia.lib
             catch (Exception e)
             {
                 // Write failures go to the Windows event log under the BrabeLia source, so the
-                // caller never sees them.
-                EventLog.WriteEntry("BrabeLia", e.Message);
+                // caller never sees them; without the rights to register that source the entry is
+                // dropped.
+                try
+                {
+                    EventLog.WriteEntry("BrabeLia", e.Message);
+                }
+                catch (Exception)
+                {
+                }
             }
         }
     }

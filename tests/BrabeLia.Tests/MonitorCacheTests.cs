@@ -7,12 +7,12 @@ namespace BrabeLia.Tests
     public class MonitorCacheTests
     {
         [Fact]
-        public void RepeatedKeyKeepsItsFirstResult()
+        public void RepeatedKeyTakesItsNewResult()
         {
             var cache = new MonitorCache("test");
             Assert.True(cache.AddCacheItem("bad.example", MonitorService.CheckResult.Black));
             Assert.True(cache.AddCacheItem("bad.example", MonitorService.CheckResult.White));
-            Assert.Equal(MonitorService.CheckResult.Black, cache.GetCachedItem("bad.example")._result);
+            Assert.Equal(MonitorService.CheckResult.White, cache.GetCachedItem("bad.example")._result);
             cache.ShutdownCache();
         }
 

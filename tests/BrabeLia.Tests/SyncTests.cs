@@ -2,6 +2,7 @@ using System;
 using brabelia.lib;
 using brabelia.lib.Client;
 using brabelia.lib.Web;
+using Newtonsoft.Json.Linq;
 using VendorApi;
 using Xunit;
 
@@ -16,8 +17,13 @@ namespace BrabeLia.Tests
         private const DatabaseManager.DatabaseChangeBitMask AllChanges = DatabaseManager.DatabaseChangeBitMask.DOMAIN_CHANGES
             | DatabaseManager.DatabaseChangeBitMask.BADWORD_CHANGES | DatabaseManager.DatabaseChangeBitMask.SUFFIX_CHANGES;
 
-        // The parent's blacklist also holds kids.example, which the shared list has white.
-        private readonly Server _server = TestEnvironment.StartServer(data => ((Newtonsoft.Json.Linq.JArray)data["users"][0]["blacklist"]).Add("kids.example"));
+        // The parent's blacklist also holds kids.example, which the shared list has white, as an
+        // address with a scheme and a path; the kid's holds the one-letter domain x.
+        private readonly Server _server = TestEnvironment.StartServer(data =>
+        {
+            ((JArray)data["users"][0]["blacklist"]).Add("https://www.kids.example/games");
+            ((JArray)data["users"][1]["blacklist"]).Add("x");
+        });
 
         public SyncTests()
         {
@@ -74,8 +80,38 @@ namespace BrabeLia.Tests
             BlacklistManager.Instance.Synchronize(true);
             WhitelistManager.Instance.Synchronize(true);
             Assert.Equal(1L, Count("user_domain_table WHERE black_listed=1 AND domain=@p0", "games.test"));
+            Assert.Equal(1L, Count("user_domain_table WHERE black_listed=1 AND domain=@p0 AND first_letter=@p0", "x"));
             Assert.Equal(2L, Count("user_domain_table WHERE black_listed=0"));
-            Assert.Equal(3L, Count("user_domain_table"));
+            Assert.Equal(4L, Count("user_domain_table"));
+        }
+
+        [Fact]
+        public void UserListSyncKeepsTheStoredRowsWhenAnItemCannotBeRead()
+        {
+            BlacklistManager.Instance.Synchronize(false);
+            _server.Stop();
+            Server unreadable = TestEnvironment.StartServer(data => ((JArray)data["users"][0]["blacklist"]).Insert(1, JValue.CreateNull()));
+            try
+            {
+                Assert.True(new ApiController().Login("parent@example.com", "secret1"));
+                BlacklistManager.Instance.Synchronize(false);
+                Assert.Equal(3L, Count("user_domain_table WHERE black_listed=1"));
+            }
+            finally
+            {
+                unreadable.Stop();
+            }
+        }
+
+        [Fact]
+        public void ClearExpiredUserDomainsRemovesOnlyTheRowsPastTheirDate()
+        {
+            BlacklistManager.Instance.Synchronize(false);
+            TestEnvironment.Scalar("UPDATE user_domain_table SET source=0");
+            TestEnvironment.Scalar("UPDATE user_domain_table SET expiration_date=@p0 WHERE domain=@p1", DateTime.Now.AddDays(-1).ToString("s"), "bad.example");
+            BlacklistManager.Instance.ClearExpiredUserDomains();
+            Assert.Equal(0L, Count("user_domain_table WHERE domain=@p0", "bad.example"));
+            Assert.Equal(2L, Count("user_domain_table"));
         }
 
         [Fact]

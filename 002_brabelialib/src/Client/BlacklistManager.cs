@@ -86,10 +86,11 @@ namespace brabelia.lib.Client
                     try
                     {
                         // Only source 0 rows expire here. The comparison is textual, against
-                        // DateTime.Now formatted in the current culture, the same way
-                        // BuildDomainInsertStatementEx stores expiration_date.
-                        var sqlString = "DELETE FROM " + tableName + " WHERE source=0 and expiration_date < '" + DateTime.Now + "'";
+                        // DateTime.Now in the sortable format "s" that BuildDomainInsertStatementEx
+                        // stores expiration_date in, so it follows the calendar.
+                        var sqlString = "DELETE FROM " + tableName + " WHERE source=0 and expiration_date < @now";
                         sqlCommand.CommandText = sqlString;
+                        sqlCommand.Parameters.AddWithValue("@now", DateTime.Now.ToString("s"));
                         sqlCommand.ExecuteNonQuery();
                     }
                     catch (SQLiteException e)
@@ -135,7 +136,7 @@ namespace brabelia.lib.Client
                 {
                     foreach (var item in jsonData)
                     {
-                        String url = item.url.ToString().Replace("http://", string.Empty).Replace("www.", string.Empty);
+                        String url = new Web.UrlDomainExtractor().ExtractDomainString(item.url.ToString());
                         if (url != null && url.Length > 0)
                         {
                             blacklistUserDomains.Add(url);
@@ -144,10 +145,10 @@ namespace brabelia.lib.Client
                 }
                 catch(Exception e)
                 {
-                    // A failure on one item stops the loop but keeps the domains collected so far.
-                    // The method still returns true, so Synchronize goes on to replace the table
-                    // with that partial list.
+                    // A failure on one item stops the loop and returns false, so Synchronize leaves
+                    // the table as it is rather than replace it with a partial list.
                     Debug.WriteLine("get error" + e);
+                    return false;
                 }
                 bSuccessValue = true;
             }
@@ -279,7 +280,7 @@ namespace brabelia.lib.Client
         /// Builds the INSERT text and binds its parameters on the passed command. The parameters
         /// are cleared first because LoadBlackUserDomains reuses one command for every domain.
         /// source is always written as 1. The expiration is three months after now, so a row built
-        /// on 15 January expires on 15 April. It is stored as a culture-formatted string.
+        /// on 15 January expires on 15 April. It is stored in the sortable format "s".
         /// </summary>
         private String BuildDomainInsertStatementEx(SQLiteCommand command, string domain, int blackListed)
         {
@@ -287,17 +288,15 @@ namespace brabelia.lib.Client
             // The last dot-separated label, so "news.example.org" gives "org". A domain with no
             // dot gives the whole domain.
             String suffix = suffixParts[suffixParts.Length - 1];
-            // Takes the first two characters. A domain shorter than two characters throws
-            // ArgumentOutOfRangeException, which the SQLiteException handlers in the caller do not
-            // catch.
-            String firstLetter = domain.Substring(0, 2);
+            // Takes the first two characters, or the whole of a one-character domain.
+            String firstLetter = domain.Substring(0, Math.Min(2, domain.Length));
             var today = DateTime.Now;
 
             command.Parameters.Clear();
             command.Parameters.AddWithValue("@domain", domain);
             command.Parameters.AddWithValue("@suffix", suffix);
             command.Parameters.AddWithValue("@firstLetter", firstLetter);
-            command.Parameters.AddWithValue("@expirationDate", today.AddMonths(3).ToString());
+            command.Parameters.AddWithValue("@expirationDate", today.AddMonths(3).ToString("s"));
             
             StringBuilder valuesBuild = new StringBuilder();
             valuesBuild.AppendFormat("INSERT OR IGNORE INTO user_domain_table (domain, suffix, first_letter, black_listed,source,expiration_date)");

@@ -252,6 +252,8 @@ namespace brabelia.lib.Client
                             ret = Convert.ToInt32(reader["version"].ToString());
                         }
                     }
+                    reader.Close();
+                    command2.Dispose();
                 }
                 catch (SQLiteException)
                 {

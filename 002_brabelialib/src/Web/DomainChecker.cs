@@ -134,6 +134,7 @@ namespace brabelia.lib.Web
         {
           _sqlConnection.Open( );
           _validSqlConnection = true;
+          _sqlConnection.Close( );
           result = true;
         }
       }
@@ -468,7 +469,7 @@ namespace brabelia.lib.Web
               insertCommand.Parameters.AddWithValue( "@suffix", suffix );
               // The first two characters of the domain fill first_letter, matching the
               // two-character key ExecuteDomainSearchInSQL queries with.
-              insertCommand.Parameters.AddWithValue( "@firstLetters", domain.Substring( 0, 2 ) );
+              insertCommand.Parameters.AddWithValue( "@firstLetters", domain.Substring( 0, Math.Min( 2, domain.Length ) ) );
               insertCommand.ExecuteNonQuery( );
             }
             catch ( SQLiteException e )
@@ -503,24 +504,24 @@ namespace brabelia.lib.Web
       char[] delimiter = {'.'};
       string[] subStrings = domain.Split( delimiter );
       string suffix = subStrings[subStrings.Length - 1];
-      string firstLetters = domain.Substring( 0, 2 );
+      string firstLetters = domain.Substring( 0, Math.Min( 2, domain.Length ) );
       DateTime dtNow = DateTime.Now;
 
       StringBuilder sb = new StringBuilder( );
 	  // The two branches differ only in the source column: 0 unless checkWhiteList is set,
 	  // otherwise 1, which also resets the flag. The expiration date is three months from now in
-	  // local time, formatted by the current culture.
+	  // local time, in the sortable format "s".
 	  if (!checkWhiteList)
 	  {
 		// INSERT OR IGNORE keeps an existing row for a domain that is already stored, so a later
 		// decision with another black_listed value does not replace it.
 		sb.AppendFormat( "INSERT OR IGNORE INTO user_domain_table (domain, suffix, first_letter, black_listed,source,expiration_date)" );
-		sb.AppendFormat( "VALUES (@domain, @suffix, @firstLetters, {0},{1},'{2}')", blackListed,0,dtNow.AddMonths(3));
+		sb.AppendFormat( "VALUES (@domain, @suffix, @firstLetters, {0},{1},'{2}')", blackListed,0,dtNow.AddMonths(3).ToString("s"));
 	  }
 	  if (checkWhiteList)
 	  {
 		sb.AppendFormat("INSERT OR IGNORE INTO user_domain_table (domain, suffix, first_letter, black_listed,source,expiration_date)");
-		sb.AppendFormat("VALUES (@domain, @suffix, @firstLetters, {0},{1},'{2}')", blackListed, 1, dtNow.AddMonths(3));
+		sb.AppendFormat("VALUES (@domain, @suffix, @firstLetters, {0},{1},'{2}')", blackListed, 1, dtNow.AddMonths(3).ToString("s"));
 		checkWhiteList = false;
 	  }
 

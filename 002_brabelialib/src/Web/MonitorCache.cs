@@ -21,7 +21,7 @@ namespace brabelia.lib.Web
         {
             _cacheName = name;
             _items = new ConcurrentDictionary<string, MonitorCacheItem>();
-            _cacheMgrThread = new Thread(ManageCache);
+            _cacheMgrThread = new Thread(ManageCache) { IsBackground = true };
             // Entries expire after 14 minutes but the sweep runs every 15, so an expired entry can
             // stay in the dictionary for up to about 29 minutes after it was added.
             _expireTimespan = TimeSpan.FromMinutes(14);
@@ -39,6 +39,9 @@ namespace brabelia.lib.Web
         {
             MonitorCacheItem result = null;
             _items.TryGetValue(key, out result);
+            // An entry past its expiry that the sweep has not removed yet counts as missing.
+            if (result != null && result.IsExpired())
+                result = null;
 
             return result;
         }
@@ -56,9 +59,8 @@ namespace brabelia.lib.Web
             try
             {
                 MonitorCacheItem item = new MonitorCacheItem(value, result, _expireTimespan);
-                // TryAdd does not replace an existing key, so a repeat value keeps its first
-                // result and expiry, yet this method still returns true.
-                _items.TryAdd(value, item);
+                // A repeat value replaces the earlier result and its expiry.
+                _items[value] = item;
                 success = true;
             }
             catch (Exception ex)
@@ -119,7 +121,8 @@ namespace brabelia.lib.Web
                 }
 
                 // The stop flag is only checked between sleeps, so ShutdownCache can take up to
-                // one full cycle of 15 minutes to end this thread.
+                // one full cycle of 15 minutes to end this thread; as a background thread it
+                // does not keep the process alive meanwhile.
                 Thread.Sleep(_threadCycleTimeSpan);
             }
         }

@@ -22,10 +22,9 @@ namespace brabelia.lib.Web.Engine
         /// <returns>URL string with safe search enforced in the query.</returns>
         string ISearchEngine.ForceSafeSearch()
         {
-            // Both patterns need a leading ampersand, so an adt parameter written first after the
-            // question mark is never matched.
-            Regex re_adt_on = new Regex("&adt=1", RegexOptions.Compiled | RegexOptions.IgnoreCase);
-            Regex re_adt_off = new Regex("&adt=0", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+            // Both patterns match the parameter after the question mark or an ampersand.
+            Regex re_adt_on = new Regex("([?&])adt=1", RegexOptions.Compiled | RegexOptions.IgnoreCase);
+            Regex re_adt_off = new Regex("[?&]adt=0", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
             Match m_adt_on = re_adt_on.Match(_url);
             Match m_adt_off = re_adt_off.Match(_url);
@@ -37,7 +36,7 @@ namespace brabelia.lib.Web.Engine
             if (m_adt_on.Success)
             {
                 // if the url has an adt=1, then replace it with adt=0.
-                fixedUrl = re_adt_on.Replace(_url, "&adt=0");
+                fixedUrl = re_adt_on.Replace(_url, "$1adt=0");
             }
             else
             {
