@@ -38,10 +38,9 @@ namespace BrabeLiaUninstallExe
                     }
                     catch (IOException iox)
                     {
-                        // An IOException ends the whole process with exit code 0, so any remaining
-                        // file is left in place. Other exception types escape to the caller's
-                        // catch in Main.
-                        Environment.Exit(0);
+                        // An IOException is reported and the next file is still tried. Other
+                        // exception types escape to the caller's catch in Main.
+                        Console.WriteLine("Could not remove " + path + ": " + iox.Message);
                     }
                 }
 
@@ -53,7 +52,7 @@ namespace BrabeLiaUninstallExe
                     }
                     catch (IOException iox)
                     {
-                        Environment.Exit(0);
+                        Console.WriteLine("Could not remove " + path1 + ": " + iox.Message);
                     }
                 }
             }
@@ -71,7 +70,7 @@ namespace BrabeLiaUninstallExe
                     }
                     catch (IOException iox)
                     {
-                        Environment.Exit(0);
+                        Console.WriteLine("Could not remove " + path + ": " + iox.Message);
                     }
                 }
 
@@ -83,7 +82,7 @@ namespace BrabeLiaUninstallExe
                     }
                     catch (IOException iox)
                     {
-                        Environment.Exit(0);
+                        Console.WriteLine("Could not remove " + path1 + ": " + iox.Message);
                     }
                 }
             }
@@ -104,9 +103,9 @@ namespace BrabeLiaUninstallExe
             }
             catch (Exception e)
             {
-                // If rundll32 cannot start, the process exits with code 0 before any keys are
-                // sent. UnsetFirefoxPref is then never reached.
-                Environment.Exit(0);
+                // If rundll32 cannot start, no keys are sent and Main goes on to UnsetFirefoxPref.
+                Console.WriteLine("Could not open the Internet settings: " + e.Message);
+                return;
             }
 
             // The dialog opens asynchronously, so the one-second waits give it time to reach the
@@ -133,7 +132,7 @@ namespace BrabeLiaUninstallExe
         /// <summary>
         /// The order matters here. The token is read and the uninstall notification is sent first,
         /// then the proxy is switched off and the Firefox files are removed. A failure in the first
-        /// block exits before any proxy cleanup.
+        /// block is reported and the proxy cleanup still runs.
         /// </summary>
         static void Main(string[] args)
         {
@@ -252,8 +251,6 @@ namespace BrabeLiaUninstallExe
             }catch(Exception e)
             {
                 Console.WriteLine("Exception: Uninstall notification error: " + e.ToString());
-                // Exit code 0 is used here too, so a caller cannot tell this failure from success.
-                Environment.Exit(0);
             }
 
             try

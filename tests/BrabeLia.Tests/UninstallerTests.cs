@@ -25,8 +25,13 @@ namespace BrabeLia.Tests
             {
                 File.Copy(Path.Combine(TestEnvironment.Folder, file), Path.Combine(_folder, file));
             }
+            SetApiUrl(brabelia.lib.SettingsData.Instance.ApiURL);
+        }
+
+        private void SetApiUrl(string url)
+        {
             File.WriteAllText(Path.Combine(_folder, "BrabeLiaUninstallExe.exe.config"), "<configuration><appSettings><add key=\"ApiURL\" value=\""
-                + brabelia.lib.SettingsData.Instance.ApiURL + "\" /></appSettings></configuration>");
+                + url + "\" /></appSettings></configuration>");
         }
 
         public void Dispose()
@@ -63,6 +68,18 @@ namespace BrabeLia.Tests
 
             RunUninstaller("", backupToken + "\n");
             Assert.Equal(new[] { "uninstall " + token, "uninstall " + backupToken }, _server.Received);
+        }
+
+        [Fact]
+        public void AFailedNoticeStillRemovesTheFirefoxConfig()
+        {
+            // An address without its scheme makes sending the notice throw.
+            SetApiUrl(new Uri(brabelia.lib.SettingsData.Instance.ApiURL).Authority);
+            string firefoxConfig = Path.Combine(_folder, @"C:\Program Files (x86)\Mozilla Firefox\mozilla.cfg");
+            File.WriteAllText(firefoxConfig, "");
+            RunUninstaller(NewToken() + "\n", "");
+            Assert.Empty(_server.Received);
+            Assert.False(File.Exists(firefoxConfig));
         }
     }
 }
