@@ -65,78 +65,85 @@ namespace brabelia.lib.Client
             // Each list that had any non-empty change list sets its bit, even if no row actually
             // changed.
             var changeMask = DatabaseChangeBitMask.NO_CHANGES;
-            // A new connection is opened on every call and disposed before returning normally.
+            // A new connection is opened on every call and disposed before returning, also when
+            // the request or its reply throws.
             _connection = new SQLiteConnection(_connectionString);
-            _connection.Open();
-            var tablename = "version_table";
-            var localVersion = getVersionNumber(tablename, _connection);
-            // A result of -1 means the version table or its row is missing, and then nothing is
-            // fetched and NO_CHANGES is returned.
-            if (localVersion >= 0)
+            try
             {
-                var dcc = new DatabaseChangeContainer();
-                var remoteVersion = GetDatabaseChanges(localVersion, dcc);
-                // GetDatabaseChanges returns -1 when the response could not be read; in that case
-                // dcc stays unfilled and must not be touched.
-                if (remoteVersion >= 0 && remoteVersion > localVersion)
+                _connection.Open();
+                var tablename = "version_table";
+                var localVersion = getVersionNumber(tablename, _connection);
+                // A result of -1 means the version table or its row is missing, and then nothing is
+                // fetched and NO_CHANGES is returned.
+                if (localVersion >= 0)
                 {
-                    tablename = "version_table";
-                    // The new version is written and committed in its own transaction before any
-                    // entry change below is applied, so the stored version moves forward even if a
-                    // later step changes nothing.
-                    setVersionNumber(tablename, _connection, remoteVersion, true);
+                    var dcc = new DatabaseChangeContainer();
+                    var remoteVersion = GetDatabaseChanges(localVersion, dcc);
+                    // GetDatabaseChanges returns -1 when the response could not be read; in that case
+                    // dcc stays unfilled and must not be touched.
+                    if (remoteVersion >= 0 && remoteVersion > localVersion)
+                    {
+                        tablename = "version_table";
+                        // The new version is written and committed in its own transaction before any
+                        // entry change below is applied, so the stored version moves forward even if a
+                        // later step changes nothing.
+                        setVersionNumber(tablename, _connection, remoteVersion, true);
 
-                    //Process entry changes
-                    var dtc = dcc.domain_table_changes;
-                    tablename = "domain_table";
-                    // Additions run before deletions, so a domain listed in both lists ends up
-                    // removed.
-                    if (dtc.additions.Count > 0)
-                    {
-                        LoadDomainTableAdditions(tablename, _connection, dtc.additions);
-                        changeMask |= DatabaseChangeBitMask.DOMAIN_CHANGES;
-                    }
-                    if (dtc.deletions.Count > 0)
-                    {
-                        RemoveDomainTableDeletions(tablename, _connection, dtc.deletions);
-                        changeMask |= DatabaseChangeBitMask.DOMAIN_CHANGES;
-                    }
+                        //Process entry changes
+                        var dtc = dcc.domain_table_changes;
+                        tablename = "domain_table";
+                        // Additions run before deletions, so a domain listed in both lists ends up
+                        // removed.
+                        if (dtc.additions.Count > 0)
+                        {
+                            LoadDomainTableAdditions(tablename, _connection, dtc.additions);
+                            changeMask |= DatabaseChangeBitMask.DOMAIN_CHANGES;
+                        }
+                        if (dtc.deletions.Count > 0)
+                        {
+                            RemoveDomainTableDeletions(tablename, _connection, dtc.deletions);
+                            changeMask |= DatabaseChangeBitMask.DOMAIN_CHANGES;
+                        }
 
-                    var btc = dcc.badword_table_changes;
-                    tablename = "badword_table";
-                    if (btc.additions.Count > 0)
-                    {
-                        LoadBadwordTableAdditions(tablename, _connection, btc.additions);
-                        changeMask |= DatabaseChangeBitMask.BADWORD_CHANGES;
-                    }
-                    if (btc.deletions.Count > 0)
-                    {
-                        RemoveBadwordTableDeletions(tablename, _connection, btc.deletions);
-                        changeMask |= DatabaseChangeBitMask.BADWORD_CHANGES;
-                    }
-                    // Updates run after deletions, so an update for a word deleted in the same
-                    // batch matches no row but is still counted as done.
-                    if (btc.updates.Count > 0)
-                    {
-                        LoadBadwordTableUpdates(tablename, _connection, btc.updates);
-                        changeMask |= DatabaseChangeBitMask.BADWORD_CHANGES;
-                    }
+                        var btc = dcc.badword_table_changes;
+                        tablename = "badword_table";
+                        if (btc.additions.Count > 0)
+                        {
+                            LoadBadwordTableAdditions(tablename, _connection, btc.additions);
+                            changeMask |= DatabaseChangeBitMask.BADWORD_CHANGES;
+                        }
+                        if (btc.deletions.Count > 0)
+                        {
+                            RemoveBadwordTableDeletions(tablename, _connection, btc.deletions);
+                            changeMask |= DatabaseChangeBitMask.BADWORD_CHANGES;
+                        }
+                        // Updates run after deletions, so an update for a word deleted in the same
+                        // batch matches no row but is still counted as done.
+                        if (btc.updates.Count > 0)
+                        {
+                            LoadBadwordTableUpdates(tablename, _connection, btc.updates);
+                            changeMask |= DatabaseChangeBitMask.BADWORD_CHANGES;
+                        }
 
-                    var stc = dcc.suffix_table_changes;
-                    tablename = "suffix_table";
-                    if (stc.additions.Count > 0)
-                    {
-                        LoadSuffixTableAdditions(tablename, _connection, stc.additions);
-                        changeMask |= DatabaseChangeBitMask.SUFFIX_CHANGES;
-                    }
-                    if (stc.deletions.Count > 0)
-                    {
-                        RemoveSuffixTableDeletions(tablename, _connection, stc.deletions);
-                        changeMask |= DatabaseChangeBitMask.SUFFIX_CHANGES;
+                        var stc = dcc.suffix_table_changes;
+                        tablename = "suffix_table";
+                        if (stc.additions.Count > 0)
+                        {
+                            LoadSuffixTableAdditions(tablename, _connection, stc.additions);
+                            changeMask |= DatabaseChangeBitMask.SUFFIX_CHANGES;
+                        }
+                        if (stc.deletions.Count > 0)
+                        {
+                            RemoveSuffixTableDeletions(tablename, _connection, stc.deletions);
+                            changeMask |= DatabaseChangeBitMask.SUFFIX_CHANGES;
+                        }
                     }
                 }
             }
-            _connection.Dispose();
+            finally
+            {
+                _connection.Dispose();
+            }
             return changeMask;
         }
 
