@@ -65,8 +65,8 @@ namespace BrabeLia
         private void ButtonEditAccount_Click(object sender, RoutedEventArgs e)
         {
             ApiController apic = new ApiController();
-            string urlStringBuilder = apic.GetEditAccountUrlString();
-            Process.Start(urlStringBuilder);
+            string url = apic.GetEditAccountUrlString();
+            Process.Start(url);
             e.Handled = true;
         }
         private void CheckBox1_clicked(object sender, RoutedEventArgs e)

@@ -79,9 +79,9 @@ namespace BrabeLia
             try
             {
                 ManagementClass mc = new ManagementClass("Win32_Processor");
-                ManagementObjectCollection computers = mc.GetInstances();
+                ManagementObjectCollection processors = mc.GetInstances();
                 // With several processors, the last instance's ProcessorID is the one kept.
-                if (computers.Count > 0)
+                if (processors.Count > 0)
                 {
                     foreach (var obj in mc.GetInstances())
                     {
@@ -99,14 +99,14 @@ namespace BrabeLia
         {
             try
             {
-                ManagementClass computers = new ManagementClass("Win32_ComputerSystem");
-                ManagementObjectCollection computersCount = computers.GetInstances();
-                if (computersCount.Count > 0)
+                ManagementClass computerSystem = new ManagementClass("Win32_ComputerSystem");
+                ManagementObjectCollection computers = computerSystem.GetInstances();
+                if (computers.Count > 0)
                 {
                     // Values from the last Win32_ComputerSystem instance are kept. A missing
                     // property throws on ToString and is logged, leaving values already set in
                     // place.
-                    foreach (var obj in computers.GetInstances())
+                    foreach (var obj in computerSystem.GetInstances())
                     {
                         SettingsData.Instance.DeviceUserName = obj["Name"].ToString();
                         SettingsData.Instance.Manufacturer = obj["Manufacturer"].ToString();

@@ -291,12 +291,12 @@ namespace BrabeLia
         private void StartHeartbeatTimer()
         {
             HeartbeatTimer_Tick(this, null);//we want this to run immediately and then every X time
-            var dataSyncTimer = new DispatcherTimer();
-            dataSyncTimer.Tick += HeartbeatTimer_Tick;
+            var heartbeatTimer = new DispatcherTimer();
+            heartbeatTimer.Tick += HeartbeatTimer_Tick;
             // Same layout: the period is heartbeatTimeIntervalMin minutes.
-            dataSyncTimer.Interval = new TimeSpan(0, 0, heartbeatTimeIntervalMin, 0);
-            dataSyncTimer.Start();
-            _heartbeatTimer = dataSyncTimer;
+            heartbeatTimer.Interval = new TimeSpan(0, 0, heartbeatTimeIntervalMin, 0);
+            heartbeatTimer.Start();
+            _heartbeatTimer = heartbeatTimer;
         }
 
         /// <summary>

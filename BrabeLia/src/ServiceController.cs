@@ -14,7 +14,7 @@ namespace BrabeLia
         private static brabelia.lib.Web.MonitorService _service;
         private static System.DateTime _lastAlert;
         private static Timer _tmr = null;
-        private static bool _serivceUp = false;
+        private static bool _serviceUp = false;
         #endregion Fields
 
         #region Constructors (1)
@@ -49,7 +49,7 @@ namespace BrabeLia
             // Any status other than OK counts as unreachable. Exceptions other than WebException
             // are not caught here.
             var request = (HttpWebRequest)WebRequest.Create(SettingsData.Instance.ApiURL + "/users/sign_in");
-            bool b = false;
+            bool reachable = false;
             // 15000 ms gives a 15 second timeout.
             request.Timeout = 15000;
             request.Credentials = CredentialCache.DefaultNetworkCredentials;
@@ -60,7 +60,7 @@ namespace BrabeLia
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
 
-                        b = true;
+                        reachable = true;
                     }
 
                 }
@@ -68,10 +68,10 @@ namespace BrabeLia
              catch(WebException ex)
             {
                 Diagnostic.Debug(String.Format("[Error checking connection service] {0}", ex.Message));
-                b = false;
+                reachable = false;
             }
 
-            return b;
+            return reachable;
         }
 
         /// <summary>
@@ -135,9 +135,9 @@ namespace BrabeLia
         public static void _timerCallback(Object stateInfo)
         {
 
-            // The monitor is not started in guest mode. Once _serivceUp is true, later ticks do
+            // The monitor is not started in guest mode. Once _serviceUp is true, later ticks do
             // nothing.
-            if (_serivceUp == false && SettingsData.Instance.IsValidated )
+            if (_serviceUp == false && SettingsData.Instance.IsValidated )
             {
                 StartMonitor();
 
@@ -152,17 +152,17 @@ namespace BrabeLia
         {
             if (_service == null)
             {
-                _serivceUp = false;
+                _serviceUp = false;
                 return;
             }
-            // _serivceUp is set only once Start succeeds, so the timer retries a failed start.
-            if (_service != null && _serivceUp == false)
+            // _serviceUp is set only once Start succeeds, so the timer retries a failed start.
+            if (_service != null && _serviceUp == false)
             {
                 try
                 {
                     Diagnostic.Debug("[ServiceController] starting monitor");
                     _service.Start();
-                    _serivceUp = true;
+                    _serviceUp = true;
                 }
                 catch (System.Exception e)
                 {
@@ -178,12 +178,12 @@ namespace BrabeLia
         {
             if (_service == null)
             {
-                _serivceUp = false;
+                _serviceUp = false;
                 return;
             }
             // Stop is only called after a start was recorded, so calling StopMonitor from both
             // ProcessExit and DomainUnload stops the monitor once.
-            if (_service != null && _serivceUp == true)
+            if (_service != null && _serviceUp == true)
             {
                 try
                 {
@@ -194,7 +194,7 @@ namespace BrabeLia
                 {
                     Diagnostic.Debug(String.Format("[Error stopping service] {0}", e.Message));
                 }
-                _serivceUp = false;
+                _serviceUp = false;
             }
         }
         #endregion Methods

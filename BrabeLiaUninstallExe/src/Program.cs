@@ -136,7 +136,7 @@ namespace BrabeLiaUninstallExe
         /// </summary>
         static void Main(string[] args)
         {
-            brabelia.lib.Client.X3ApiClient c = new brabelia.lib.Client.X3ApiClient();
+            X3ApiClient client = new X3ApiClient();
 
             try
             {
@@ -243,7 +243,7 @@ namespace BrabeLiaUninstallExe
                     {
                         //from here, we send the uninstall notification
                         EasyHttp.Http.HttpResponse res;
-                        res = c.Uninstall(token);
+                        res = client.Uninstall(token);
 
                         Console.WriteLine("sending http response...");
                     }

@@ -235,20 +235,20 @@ namespace brabelia.lib.Client
         /// <summary>
         /// Returns the number version number for the local database.
         /// </summary>
-        /// <param name="_connection">SQL Connection</param> 
+        /// <param name="connection">SQL Connection</param> 
         /// <returns>Version number for local table or -1 if no entry exists for the database </returns>
-        public int getVersionNumber(string tablename, SQLiteConnection _connection)
+        public int getVersionNumber(string tablename, SQLiteConnection connection)
         {
             // -1 is returned when there is no connection, no table, or no matching row.
             int ret = -1;
-            if (_connection != null)
+            if (connection != null)
             {
                 try
                 {
                     string item = "database";
                     string sql = "SELECT item, version FROM " + tablename + " WHERE item='"+ item + "'";
-                    SQLiteCommand command2 = new SQLiteCommand(sql, _connection);
-                    SQLiteDataReader reader = command2.ExecuteReader();
+                    SQLiteCommand command = new SQLiteCommand(sql, connection);
+                    SQLiteDataReader reader = command.ExecuteReader();
                     var cols = reader.FieldCount;
 
                     if (reader.HasRows)
@@ -260,7 +260,7 @@ namespace brabelia.lib.Client
                         }
                     }
                     reader.Close();
-                    command2.Dispose();
+                    command.Dispose();
                 }
                 catch (SQLiteException)
                 {
@@ -273,18 +273,18 @@ namespace brabelia.lib.Client
         /// <summary>
         /// Updates or inserts the cross-reference data with the current (to become) database version
         /// </summary>
-        public bool setVersionNumber(string tablename, SQLiteConnection _connection, int nextVersion, bool update)
+        public bool setVersionNumber(string tablename, SQLiteConnection connection, int nextVersion, bool update)
         {
             // false is returned only when there is no connection or beginning or committing the
             // transaction fails.
             bool ret = false;
-            if (_connection != null)
+            if (connection != null)
             {
                 try
                 {
-                    var sqlConn = new SQLiteCommand(_connection);
-                    SQLiteTransaction trans = _connection.BeginTransaction();
-                    sqlConn.Transaction = trans;
+                    var sqlCommand = new SQLiteCommand(connection);
+                    SQLiteTransaction trans = connection.BeginTransaction();
+                    sqlCommand.Transaction = trans;
 
                     try
                     {
@@ -293,15 +293,15 @@ namespace brabelia.lib.Client
                         {
                             // The version is stored as quoted text and read back through ToString
                             // and Convert.ToInt32.
-                            sqlConn.CommandText = "UPDATE " + tablename + " SET version = '" + nextVersion + "' WHERE item = '" + item + "'";
+                            sqlCommand.CommandText = "UPDATE " + tablename + " SET version = '" + nextVersion + "' WHERE item = '" + item + "'";
                         }
                         else
                         {
-                            sqlConn.CommandText = "INSERT INTO " + tablename + " (item, version)VALUES ('" + item + "', '" + nextVersion + "')";
+                            sqlCommand.CommandText = "INSERT INTO " + tablename + " (item, version)VALUES ('" + item + "', '" + nextVersion + "')";
                         }
                         // A failure of this statement is only logged; the transaction is still
                         // committed and the method still returns true.
-                        sqlConn.ExecuteNonQuery();
+                        sqlCommand.ExecuteNonQuery();
                     }
                     catch (SQLiteException err)
                     {
@@ -339,9 +339,9 @@ namespace brabelia.lib.Client
                     cmd.CommandText = "SELECT COUNT(*) FROM " + tablename;
                     int count_initial = Convert.ToInt32(cmd.ExecuteScalar());
 
-                    SQLiteCommand sqlConn = new SQLiteCommand(connection);
+                    SQLiteCommand sqlCommand = new SQLiteCommand(connection);
                     SQLiteTransaction trans = connection.BeginTransaction();
-                    sqlConn.Transaction = trans;
+                    sqlCommand.Transaction = trans;
 
                     foreach (var entry in domainAdditions)
                     {
@@ -355,8 +355,8 @@ namespace brabelia.lib.Client
                         // while the rest of the transaction still commits.
                         try
                         {
-                            sqlConn.CommandText = BuildDomainInsertStatement(entry);
-                            sqlConn.ExecuteNonQuery();
+                            sqlCommand.CommandText = BuildDomainInsertStatement(entry);
+                            sqlCommand.ExecuteNonQuery();
                         }
                         catch (SQLiteException err)
                         {
@@ -411,9 +411,9 @@ namespace brabelia.lib.Client
                     cmd.CommandText = "SELECT COUNT(*) FROM " + tablename;
                     int count_initial = Convert.ToInt32(cmd.ExecuteScalar());
 
-                    var sqlConn = new SQLiteCommand(connection);
+                    var sqlCommand = new SQLiteCommand(connection);
                     SQLiteTransaction trans = connection.BeginTransaction();
-                    sqlConn.Transaction = trans;
+                    sqlCommand.Transaction = trans;
 
                     foreach (var entry in domainDeletions)
                     {
@@ -427,10 +427,10 @@ namespace brabelia.lib.Client
                             // Every row with this domain is deleted whatever its suffix, so more
                             // rows than listed can go and totalRemoved can exceed totalToRemove.
                             var query = "DELETE FROM " + tablename + " WHERE domain=@domain";
-                            sqlConn.CommandText = query;
-                            sqlConn.Parameters.Clear();
-                            sqlConn.Parameters.AddWithValue("@domain", entry.domain);
-                            sqlConn.ExecuteNonQuery();
+                            sqlCommand.CommandText = query;
+                            sqlCommand.Parameters.Clear();
+                            sqlCommand.Parameters.AddWithValue("@domain", entry.domain);
+                            sqlCommand.ExecuteNonQuery();
                         }
                         catch (SQLiteException err)
                         {
@@ -503,9 +503,9 @@ namespace brabelia.lib.Client
                     cmd.CommandText = "SELECT COUNT(*) FROM " + tablename;
                     int count_initial = Convert.ToInt32(cmd.ExecuteScalar());
 
-                    var sqlConn = new SQLiteCommand(connection);
+                    var sqlCommand = new SQLiteCommand(connection);
                     SQLiteTransaction trans = connection.BeginTransaction();
-                    sqlConn.Transaction = trans;
+                    sqlCommand.Transaction = trans;
 
                     foreach (var entry in additions)
                     {
@@ -521,11 +521,11 @@ namespace brabelia.lib.Client
                             // The word and score are passed as parameters, so quotes in a word
                             // need no escaping.
                             string insertQuery = "INSERT INTO " + tablename + " (bad_word, score)VALUES (@bad_word, @score)";
-                            sqlConn.CommandText = insertQuery;
-                            sqlConn.Parameters.Clear();
-                            sqlConn.Parameters.AddWithValue("@bad_word", bad);
-                            sqlConn.Parameters.AddWithValue("@score", score);
-                            sqlConn.ExecuteNonQuery();
+                            sqlCommand.CommandText = insertQuery;
+                            sqlCommand.Parameters.Clear();
+                            sqlCommand.Parameters.AddWithValue("@bad_word", bad);
+                            sqlCommand.Parameters.AddWithValue("@score", score);
+                            sqlCommand.ExecuteNonQuery();
                         }
                         catch (SQLiteException err)
                         {
@@ -567,9 +567,9 @@ namespace brabelia.lib.Client
             {
                 try
                 {
-                    var sqlConn = new SQLiteCommand(connection);
+                    var sqlCommand = new SQLiteCommand(connection);
                     SQLiteTransaction trans = connection.BeginTransaction();
-                    sqlConn.Transaction = trans;
+                    sqlCommand.Transaction = trans;
 
                     foreach (var entry in updates)
                     {
@@ -588,11 +588,11 @@ namespace brabelia.lib.Client
                             string query = "UPDATE " + tablename + " SET "+
                                 "bad_word=@bad_word, score=@score" + 
                                 " WHERE bad_word=@bad_word";
-                            sqlConn.CommandText = query;
-                            sqlConn.Parameters.Clear();
-                            sqlConn.Parameters.AddWithValue("@bad_word", bad);
-                            sqlConn.Parameters.AddWithValue("@score", score);
-                            sqlConn.ExecuteNonQuery();
+                            sqlCommand.CommandText = query;
+                            sqlCommand.Parameters.Clear();
+                            sqlCommand.Parameters.AddWithValue("@bad_word", bad);
+                            sqlCommand.Parameters.AddWithValue("@score", score);
+                            sqlCommand.ExecuteNonQuery();
                             // The count is of statements run without error, not of rows matched,
                             // so an update for a word that is not stored still counts.
                             totalUpdated++;
@@ -640,9 +640,9 @@ namespace brabelia.lib.Client
                     cmd.CommandText = "SELECT COUNT(*) FROM " + tablename;
                     int count_initial = Convert.ToInt32(cmd.ExecuteScalar());
 
-                    var sqlConn = new SQLiteCommand(connection);
+                    var sqlCommand = new SQLiteCommand(connection);
                     SQLiteTransaction trans = connection.BeginTransaction();
-                    sqlConn.Transaction = trans;
+                    sqlCommand.Transaction = trans;
 
                     foreach (var entry in deletions)
                     {
@@ -654,10 +654,10 @@ namespace brabelia.lib.Client
                         try
                         {
                             var query = "DELETE FROM " + tablename + " WHERE bad_word=@bad_word";
-                            sqlConn.CommandText = query;
-                            sqlConn.Parameters.Clear();
-                            sqlConn.Parameters.AddWithValue("@bad_word", entry.bad_word);
-                            sqlConn.ExecuteNonQuery();
+                            sqlCommand.CommandText = query;
+                            sqlCommand.Parameters.Clear();
+                            sqlCommand.Parameters.AddWithValue("@bad_word", entry.bad_word);
+                            sqlCommand.ExecuteNonQuery();
                         }
                         catch (SQLiteException err)
                         {
@@ -706,9 +706,9 @@ namespace brabelia.lib.Client
                     cmd.CommandText = "SELECT COUNT(*) FROM " + tablename;
                     int count_initial = Convert.ToInt32(cmd.ExecuteScalar());
 
-                    var sqlConn = new SQLiteCommand(connection);
+                    var sqlCommand = new SQLiteCommand(connection);
                     SQLiteTransaction trans = connection.BeginTransaction();
-                    sqlConn.Transaction = trans;
+                    sqlCommand.Transaction = trans;
 
                     foreach (var entry in additions)
                     {
@@ -723,10 +723,10 @@ namespace brabelia.lib.Client
                         {
                             string suffix = entry.suffix;
                             string query = "INSERT INTO " + tablename + " (suffix)VALUES (@suffix)";
-                            sqlConn.CommandText = query;
-                            sqlConn.Parameters.Clear();
-                            sqlConn.Parameters.AddWithValue("@suffix", suffix);
-                            sqlConn.ExecuteNonQuery();
+                            sqlCommand.CommandText = query;
+                            sqlCommand.Parameters.Clear();
+                            sqlCommand.Parameters.AddWithValue("@suffix", suffix);
+                            sqlCommand.ExecuteNonQuery();
                         }
                         catch (SQLiteException err)
                         {
@@ -774,9 +774,9 @@ namespace brabelia.lib.Client
                     cmd.CommandText = "SELECT COUNT(*) FROM " + tablename;
                     int count_initial = Convert.ToInt32(cmd.ExecuteScalar());
 
-                    var sqlConn = new SQLiteCommand(connection);
+                    var sqlCommand = new SQLiteCommand(connection);
                     SQLiteTransaction trans = connection.BeginTransaction();
-                    sqlConn.Transaction = trans;
+                    sqlCommand.Transaction = trans;
 
                     foreach (var entry in deletions)
                     {
@@ -790,10 +790,10 @@ namespace brabelia.lib.Client
                             // Every row with this suffix is deleted; rows in other tables that use
                             // it are not touched.
                             var query = "DELETE FROM " + tablename + " WHERE suffix=@suffix";
-                            sqlConn.CommandText = query;
-                            sqlConn.Parameters.Clear();
-                            sqlConn.Parameters.AddWithValue("@suffix", entry.suffix);
-                            sqlConn.ExecuteNonQuery();
+                            sqlCommand.CommandText = query;
+                            sqlCommand.Parameters.Clear();
+                            sqlCommand.Parameters.AddWithValue("@suffix", entry.suffix);
+                            sqlCommand.ExecuteNonQuery();
                         }
                         catch (SQLiteException err)
                         {

@@ -12,8 +12,8 @@ namespace brabelia.lib.Client
             {
                 // A new client is built for each heartbeat, and any failure, including a missing
                 // token, is only written to debug output.
-                X3ApiClient _client = new X3ApiClient();
-                _client.SendHeartbeat(SettingsData.Instance.AuthToken);
+                X3ApiClient client = new X3ApiClient();
+                client.SendHeartbeat(SettingsData.Instance.AuthToken);
             }
             catch (Exception ex)
             {

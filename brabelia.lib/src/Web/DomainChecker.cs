@@ -35,7 +35,7 @@ namespace brabelia.lib.Web
     private string _whiteListFilename;
     private Dictionary<string, Dictionary<char, HashSet<string>>> _whiteDomainDictionaryBySuffix;
     private bool _validWhiteDomainDictionary;
-	private bool checkWhiteList=false;
+	private bool userListed=false;
     // Database
     private string _sqlDatabaseName;
     private string _connectionString;
@@ -309,13 +309,13 @@ namespace brabelia.lib.Web
                 {
                     // Setting this flag makes the next built insert statement record source 1;
                     // BuildDomainInsertStatementEx clears it again after use.
-                    checkWhiteList = true;
+                    userListed = true;
                     InsertDomainsToUserTable(parsedResult.domain_path, 1);
                     result= MonitorService.CheckResult.Black;
                 }
                 else if (parsedResult.user_listed == 0)
                 {
-                    checkWhiteList = true;
+                    userListed = true;
                     InsertDomainsToUserTable(parsedResult.domain_path, 0);
                     result = MonitorService.CheckResult.White;
                 }
@@ -508,21 +508,21 @@ namespace brabelia.lib.Web
       DateTime dtNow = DateTime.Now;
 
       StringBuilder sb = new StringBuilder( );
-	  // The two branches differ only in the source column: 0 unless checkWhiteList is set,
+	  // The two branches differ only in the source column: 0 unless userListed is set,
 	  // otherwise 1, which also resets the flag. The expiration date is three months from now in
 	  // local time, in the sortable format "s".
-	  if (!checkWhiteList)
+	  if (!userListed)
 	  {
 		// INSERT OR IGNORE keeps an existing row for a domain that is already stored, so a later
 		// decision with another black_listed value does not replace it.
 		sb.AppendFormat( "INSERT OR IGNORE INTO user_domain_table (domain, suffix, first_letter, black_listed,source,expiration_date)" );
 		sb.AppendFormat( "VALUES (@domain, @suffix, @firstLetters, {0},{1},'{2}')", blackListed,0,dtNow.AddMonths(3).ToString("s"));
 	  }
-	  if (checkWhiteList)
+	  if (userListed)
 	  {
 		sb.AppendFormat("INSERT OR IGNORE INTO user_domain_table (domain, suffix, first_letter, black_listed,source,expiration_date)");
 		sb.AppendFormat("VALUES (@domain, @suffix, @firstLetters, {0},{1},'{2}')", blackListed, 1, dtNow.AddMonths(3).ToString("s"));
-		checkWhiteList = false;
+		userListed = false;
 	  }
 
       return sb.ToString( );
