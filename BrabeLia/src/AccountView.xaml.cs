@@ -110,12 +110,9 @@ namespace BrabeLia
                 if (null == act) { //For safety, although Account class should be initialized by the ApiController
                     return;
                 }
-                string FirstName = act.FName;
-                string LastName = act.LName;
-                string Email = act.Email;
                 // A missing first or last name still leaves the separating space, as in " Smith".
-                textBoxName.Text = FirstName + " " + LastName;
-                textBoxEmail.Text = Email;
+                textBoxName.Text = act.FName + " " + act.LName;
+                textBoxEmail.Text = act.Email;
             }  
         }
 
@@ -131,7 +128,7 @@ namespace BrabeLia
            DatabaseManager.DatabaseChangeBitMask changemask = DatabaseManager.Instance.Synchronize();
            // The content checker is reset only when the returned mask has the content-checker bit
            // set; the cache is reset on every sync.
-           if (Convert.ToBoolean(changemask & DatabaseManager.DatabaseChangeBitMask.CONTENTCHECKER_DATABASE_CHANGE))
+           if ((changemask & DatabaseManager.DatabaseChangeBitMask.CONTENTCHECKER_DATABASE_CHANGE) != 0)
            {
                ServiceController.ResetMonitorContentChecker();
            }
@@ -166,7 +163,6 @@ namespace BrabeLia
                 // client class returns null when no answer came, which fails like a refusal
                 if (null != response && (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.Created))
                 {
-                    dynamic res = client.ReadJson(response);
                     if (SettingsData.Instance.BlockingEnabled == false)
                     {
                         MessageBox.Show("Blocking Successfully Disabled");

@@ -149,7 +149,7 @@ namespace BrabeLia
                     // RaiseEvent runs MainWindow's handler synchronously, and that handler
                     // replaces this view before the cursor is reset.
                     this.RaiseLoggedInEvent();
-                    this.Cursor = this.Cursor = Cursors.Arrow;
+                    this.Cursor = Cursors.Arrow;
                 }
             }
         }

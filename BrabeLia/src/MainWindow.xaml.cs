@@ -49,10 +49,10 @@ namespace BrabeLia
         }
 
         //How often to sync with the server
-        public static int syncTimeIntervalMin = (3);
+        public static int syncTimeIntervalMin = 3;
 
         //How often to send a heartbeat to the server
-        public static int heartbeatTimeIntervalMin = (3);
+        public static int heartbeatTimeIntervalMin = 3;
 
         // The running sync, heartbeat and settings timers, stopped each time the view is set up.
         private DispatcherTimer _dataSyncTimer;
@@ -269,8 +269,6 @@ namespace BrabeLia
         /// </summary>
         private void SelectToolbarButton(ToolbarButton button)
         {
-            BrushConverter bc = new BrushConverter();
-
             switch (button)
             {
                 case ToolbarButton.Account:

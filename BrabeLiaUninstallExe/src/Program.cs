@@ -95,7 +95,7 @@ namespace BrabeLiaUninstallExe
 
             try
             {
-                p.StartInfo.FileName = "C:\\\\Windows\\\\System32\\\\rundll32.exe";
+                p.StartInfo.FileName = "C:\\Windows\\System32\\rundll32.exe";
                 p.StartInfo.Arguments = "shell32.dll,Control_RunDLL inetcpl.cpl,Internet,4";
                 p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 
@@ -143,7 +143,7 @@ namespace BrabeLiaUninstallExe
                 
             
                 // This relative value is always replaced by one of the absolute paths below.
-                String configFile = String.Format("config.x3w");
+                String configFile = "config.x3w";
 
                 if (Environment.Is64BitOperatingSystem == true)
                 {
@@ -191,7 +191,7 @@ namespace BrabeLiaUninstallExe
                         //we have not read the token, either because  the file is locked or no token was stored there, lets try the back up file
                         try
                         {
-                            String bconfigFile = String.Format("configbackup.x3w");
+                            String bconfigFile = "configbackup.x3w";
 
                             if (Environment.Is64BitOperatingSystem == true)
                             {
@@ -242,8 +242,7 @@ namespace BrabeLiaUninstallExe
                     if (string.IsNullOrEmpty(token) == false)
                     {
                         //from here, we send the uninstall notification
-                        EasyHttp.Http.HttpResponse res;
-                        res = client.Uninstall(token);
+                        client.Uninstall(token);
 
                         Console.WriteLine("sending http response...");
                     }

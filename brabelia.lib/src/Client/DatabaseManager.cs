@@ -249,7 +249,6 @@ namespace brabelia.lib.Client
                     string sql = "SELECT item, version FROM " + tablename + " WHERE item='"+ item + "'";
                     SQLiteCommand command = new SQLiteCommand(sql, connection);
                     SQLiteDataReader reader = command.ExecuteReader();
-                    var cols = reader.FieldCount;
 
                     if (reader.HasRows)
                     {

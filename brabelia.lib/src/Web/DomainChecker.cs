@@ -406,9 +406,8 @@ namespace brabelia.lib.Web
               }
 
               string subDomain = domain.Substring( lastIndex + 1 );
-              char firstLetter = subDomain[0];
-              // Substring(0, 2) throws for a one-character label such as "x.com", and a domain
-              // with no dot gives no pass at all, so it ends as NotWhiteOrBlack.
+              // Every candidate holds a dot, so it has the two characters that Substring(0, 2)
+              // takes; a domain with no dot gives no pass at all, so it ends as NotWhiteOrBlack.
               string firstLetters = subDomain.Substring( 0, 2 );
               // The user table is asked before the shared table, so a locally saved allow or block
               // decision takes precedence for the same candidate.
@@ -562,7 +561,6 @@ namespace brabelia.lib.Web
             // anything else leaves the domain unknown.
             if ( reader.Read( ) )
             {
-              string value = reader["domain"].ToString( );
               int blackListed = Convert.ToInt32( reader["black_listed"].ToString( ) );
               switch ( blackListed )
               {

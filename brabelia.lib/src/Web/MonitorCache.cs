@@ -31,7 +31,7 @@ namespace brabelia.lib.Web
         }
 
         /// <summary>
-        /// Gets a cached item from the caache.
+        /// Gets a cached item from the cache.
         /// </summary>
         /// <param name="key">The item's key.</param>
         /// <returns></returns>
@@ -72,7 +72,7 @@ namespace brabelia.lib.Web
         }
 
         /// <summary>
-        /// Shutsdown the cache management thread.
+        /// Shuts down the cache management thread.
         /// </summary>
         public void ShutdownCache()
         {

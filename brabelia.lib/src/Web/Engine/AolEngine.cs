@@ -1,5 +1,3 @@
-using System;
-
 namespace brabelia.lib.Web.Engine
 {
     class AolEngine : ISearchEngine
@@ -22,7 +20,7 @@ namespace brabelia.lib.Web.Engine
         string ISearchEngine.ForceSafeSearch()
         {
             // Gives back the URL unchanged; no safe search parameter is added for this engine.
-            return String.Format("{0}", _url);
+            return _url;
         }
     }
 }
